@@ -123,12 +123,12 @@ namespace NetzoneAutoStart {
             deployButton.Text = "一键部署并启动"; deployButton.Primary = true; deployButton.Size = new Size(178, 38);
             startButton.Text = "现在启动"; startButton.Size = new Size(126, 38);
             removeButton.Text = "取消登录自启"; removeButton.Size = new Size(144, 38);
-            var log = new BrandButton { Text = "查看启动日志", Size = new Size(144, 38) };
-            foreach (Control c in new Control[] { deployButton, startButton, removeButton, log }) { c.Margin = new Padding(0, 0, 10, 0); actions.Controls.Add(c); }
+            var logButton = new BrandButton { Text = "查看启动日志", Size = new Size(144, 38) };
+            foreach (Control c in new Control[] { deployButton, startButton, removeButton, logButton }) { c.Margin = new Padding(0, 0, 10, 0); actions.Controls.Add(c); }
             deployButton.Click += Deploy;
             startButton.Click += StartNow;
             removeButton.Click += delegate { try { Settings.RemoveStartup(); RefreshDeployment(); SetStatus("已取消登录自启，虚拟机文件和当前运行状态不受影响。", false); } catch (Exception ex) { SetStatus(ex.Message, true); } };
-            log.Click += delegate {
+            logButton.Click += delegate {
                 try {
                     Directory.CreateDirectory(Settings.Folder);
                     // Writing a first entry ensures Notepad opens an existing file instead of
@@ -175,8 +175,8 @@ namespace NetzoneAutoStart {
         /// needs the startup link to exist.
         /// </summary>
         private void UpdateButtons() {
-            bool has = Selected != null;
-            deployButton.Enabled = has && !deploying; startButton.Enabled = has && !deploying;
+            bool hasSelection = Selected != null;
+            deployButton.Enabled = hasSelection && !deploying; startButton.Enabled = hasSelection && !deploying;
             removeButton.Enabled = !deploying && File.Exists(Settings.Link);
             browseButton.Enabled = !deploying; scanButton.Enabled = !deploying;
         }
