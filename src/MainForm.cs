@@ -51,8 +51,7 @@ namespace NetzoneAutoStart {
             var hero = new RoundCard { Dock = DockStyle.Fill, Size = new Size(1000, 82), Margin = new Padding(0, 0, 0, 12) };
             // Icon.ToBitmap uses whichever icon the form has at this point, the embedded one or
             // the default.
-            var icon = new PictureBox { Location = new Point(20, 14), Size = new Size(54, 54), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Image = Icon.ToBitmap() };
-            hero.Controls.Add(icon);
+            hero.Controls.Add(new PictureBox { Location = new Point(20, 14), Size = new Size(54, 54), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, Image = Icon.ToBitmap() });
             hero.Controls.Add(new Label { Text = "开机自启动网众", Location = new Point(92, 15), AutoSize = true, Font = new Font(Font.FontFamily, 16F, FontStyle.Bold), BackColor = Color.White, ForeColor = BrandTheme.Ink });
             hero.Controls.Add(new Label { Text = "一次部署 · 自动打开 VMware 和客户机", Location = new Point(94, 48), AutoSize = true, Font = new Font(Font.FontFamily, 9F), BackColor = Color.White, ForeColor = BrandTheme.Muted });
             var shopLink = new LinkLabel {
